@@ -617,8 +617,10 @@ namespace Galvira
 				CloudActivity.OAuthParam = aCloud;
 				CloudActivity.OAuthNameParam = aCloud.Name;
 				CloudActivity.OAuthDisplayNameParam = aCloud.DisplayName;
-				// The handler is added on each call; OAuthActivity_OAuthResultEvent removes it
-				// when it runs, so it must fire once for each call.
+				// Left from a CloudActivity closed with Back, the handler would run twice and the
+				// second run disconnect the cloud; so it is removed before it is added.
+				CloudActivity.OAuthResultEvent
+					-= new EventHandler<OAuthResultEventArgs>(OAuthActivity_OAuthResultEvent);
 				CloudActivity.OAuthResultEvent
 					+= new EventHandler<OAuthResultEventArgs>(OAuthActivity_OAuthResultEvent);
 				CloudActivity.Cloud = aCloud;

@@ -147,7 +147,10 @@ namespace Galvira
             CloudStartMergeKeychainEntries();
           }
           else
-            m_aCloud.DeleteFile(sFilePath);
+          {
+            m_aCloudWalletInfo = aWalletInfo;
+            m_aCloud.DeleteFile(aWalletInfo.FileName);
+          }
         }
         // m_aModifiedTimes is only created in RefreshWalletList, so this assumes the list was
         // refreshed before any deletion.
@@ -1334,7 +1337,8 @@ namespace Galvira
               m_vCloudFiles.Remove(aInfo.FileName);
               aInfo.CloudFile = null;
             }
-            OnWalletListChanged(EventArgs.Empty);
+            // DeleteWallet refreshed the list before this, so the list is built again without the wallet.
+            RefreshWalletList();
           }
           else
           {

@@ -447,10 +447,8 @@ namespace Galvira.Util
 					args = new CloudFindAllFilesAsyncCompletedEventArgs(null, aAsyncArgs);
 					break;
 
-				// Pull passes the general args, so the "as" cast below yields null for the pull
-				// event.
 				case CloudState.PullingFile:
-					args = aAsyncArgs;
+					args = new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, aAsyncArgs);
 					break;
 				case CloudState.PushingFile:
 					args = new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs);

@@ -51,7 +51,7 @@ namespace Galvira.Util
       m_aUrls = new Dictionary<string, string>();
       SetUrls();
 
-      String sLang = Galvira.AppBase.App.Singleton.Manifest.AppProdId.ToLower();
+      String sLang = Galvira.AppBase.App.Singleton.Manifest.AppProductID.ToLower();
       string sAppUrl = "https://quatetec.example/scripts/products/" + sLang + "/extauth/TelekomCloud.php";
       string sRedirectUrl = "smptelekom://TelekomActivity";
       // The second and third URLs carry the installation GUID and language for the get and reset
@@ -402,7 +402,7 @@ namespace Galvira.Util
       switch (nOldState)
       {
         case CloudState.FindingAllFiles: eArgs = new CloudFindAllFilesAsyncCompletedEventArgs(null, aAsyncArgs); break;
-        case CloudState.PullingFile: eArgs = aAsyncArgs; break;
+        case CloudState.PullingFile: eArgs = new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, aAsyncArgs); break;
         case CloudState.PushingFile: eArgs = new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs); break;
       }
       if (eArgs != null)
