@@ -40,6 +40,7 @@ namespace Galvira
 			// Kept, because StartActivity drops its manager in OnDestroy, before this view goes.
 			m_aWalletManager = m_aStartActivity.WalletManager;
 			m_aWalletManager.WalletListChanged += WalletManager_WalletListChanged;
+			m_aWalletManager.AsyncCompleted += WalletManager_AsyncCompleted;
 			_FillList();
 			return aView;
 		}
@@ -47,6 +48,7 @@ namespace Galvira
 		public override void OnDestroyView()
 		{
 			m_aWalletManager.WalletListChanged -= WalletManager_WalletListChanged;
+			m_aWalletManager.AsyncCompleted -= WalletManager_AsyncCompleted;
 			m_aListView = null;
 			base.OnDestroyView();
 		}
@@ -57,6 +59,12 @@ namespace Galvira
 			// RefreshWalletList raises the event before it sorts the list, so the list is read
 			// after the handler has returned.
 			SynchronizationContext.Current.Post(x => { if (m_aListView != null) _FillList(); }, null);
+		}
+
+		private void WalletManager_AsyncCompleted(object aSender, System.ComponentModel.AsyncCompletedEventArgs aEventArgs)
+		{
+			// CloudRefresh shows the spinner while the cloud's file list is searched.
+			m_aStartActivity.ShowProgressSpinner(false);
 		}
 
 		private void _FillList()

@@ -27,15 +27,15 @@ namespace Security.Tests
 		}
 
 		/// <summary>
-		/// Every call first refreshes the access token (it lives one second), so the refresh
-		/// token's path runs too.
+		/// Every call first refreshes the access token (it lives 20 seconds, within the 30 before its
+		/// end at which the app renews it), so the refresh token's path runs too.
 		/// </summary>
 		[Theory]
 		[InlineData(0, "dropbox")]
 		[InlineData(2, "microsoft")]
 		public void ConnectRefreshPullPushAndDelete(int nMenuItem, string sFolder)
 		{
-			m_aServer.AccessTokenLifetimeSeconds = 1;
+			m_aServer.AccessTokenLifetimeSeconds = 20;
 			string sCloudDir = Path.Combine(m_sDataDir, sFolder);
 			Directory.CreateDirectory(sCloudDir);
 			File.WriteAllText(Path.Combine(sCloudDir, "Travel.wlt"), "travel");

@@ -73,7 +73,10 @@ namespace Security.Tests
 			}, 30000), "the cloud did not settle");
 		}
 
-		/// <summary>Opens the keychain listed first (the login merges it), runs fnWhileOpen, goes back.</summary>
+		/// <summary>
+		/// Opens the keychain listed first (the login merges it), runs fnWhileOpen, goes back and waits
+		/// for the list's cloud work (a refresh, or the header's upload that hides the list).
+		/// </summary>
 		private static string _Open(TestApp aApp, Action<KeychainInfo> fnWhileOpen = null)
 		{
 			aApp.Run("item startactivity_walletlist 0");
@@ -84,6 +87,7 @@ namespace Security.Tests
 			if (fnWhileOpen != null)
 				aApp.Device.Invoke(() => fnWhileOpen(Main.KeychainInfo));
 			aApp.Run("back");
+			_WaitSynced(aApp);
 			return sScreen;
 		}
 

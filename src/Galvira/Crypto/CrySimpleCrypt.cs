@@ -39,7 +39,8 @@ namespace Galvira.Crypto
 
 		//------------------------------------------------------------------------------------------------------
 		/// <summary>
-		/// Throws a CryptographicException or FormatException when the text was not made with this password.
+		/// Throws a CryptographicException or FormatException when the text is not base64 or its padding
+		/// fails; with another password that is most often, not always, the case.
 		/// </summary>
 		public string Decrypt(string sBase64)
 		{

@@ -154,18 +154,6 @@ namespace Galvira.Util
 			OnPushFileCompleted(aArgs);
 		}
 
-		protected override void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
-		{
-			string[] vsFiles = (string[])e.UserState;
-			if (e.Error == null && !e.Cancelled)
-			{
-				File.Delete(vsFiles[1]);
-				File.Move(vsFiles[0], vsFiles[1]);
-			}
-			State = GetAuthState();
-			OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
-		}
-
 		/// <summary>
 		/// A file's metadata; null when a field is missing.
 		/// </summary>

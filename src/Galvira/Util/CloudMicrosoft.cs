@@ -182,18 +182,6 @@ namespace Galvira.Util
 			}
 		}
 
-		protected override void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
-		{
-			string[] vsFiles = (string[])e.UserState;
-			if (e.Error == null && !e.Cancelled)
-			{
-				File.Delete(vsFiles[1]);
-				File.Move(vsFiles[0], vsFiles[1]);
-			}
-			State = GetAuthState();
-			OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
-		}
-
 		/// <summary>
 		/// An item's name, size, file system modified time and id; null when a field is missing.
 		/// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -134,7 +135,22 @@ namespace Galvira.Util
 		protected virtual void OnUploadStringCompleted(object sender, UploadStringCompletedEventArgs e) { }
 		protected virtual void OnDownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e) { }
 		protected virtual void OnUploadDataCompleted(object sender, UploadDataCompletedEventArgs e) { }
-		protected virtual void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { }
+
+		/// <summary>
+		/// The download went to a temp file (UserState: temp path, destination), which replaces the
+		/// destination when it succeeded.
+		/// </summary>
+		protected virtual void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+		{
+			string[] vsFiles = (string[])e.UserState;
+			if (e.Error == null && !e.Cancelled)
+			{
+				File.Delete(vsFiles[1]);
+				File.Move(vsFiles[0], vsFiles[1]);
+			}
+			State = GetAuthState();
+			OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
+		}
 
 		protected virtual void SetupWebClientAuthHeaders()
 		{
