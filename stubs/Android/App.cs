@@ -321,11 +321,6 @@ namespace Android.App
 			m_aManager.Enqueue(() => { foreach (Action fnOp in vOps) fnOp(); });
 			return 0;
 		}
-
-		public int CommitAllowingStateLoss()
-		{
-			return Commit();
-		}
 	}
 
 	public enum AlarmType

@@ -143,11 +143,6 @@ namespace Android.Content
 		{
 			m_vActions.Add(action);
 		}
-
-		public void AddAction(string action)
-		{
-			m_vActions.Add(action);
-		}
 	}
 
 	public abstract partial class BroadcastReceiver : Java.Lang.Object

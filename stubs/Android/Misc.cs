@@ -197,7 +197,6 @@ namespace Android.Util
 			return sLine.Length;
 		}
 
-		public static int Verbose(string tag, string msg) { return _Write("V", tag, msg); }
 		public static int Info(string tag, string msg) { return _Write("I", tag, msg); }
 		public static int Warn(string tag, string msg) { return _Write("W", tag, msg); }
 		public static int Error(string tag, string msg) { return _Write("E", tag, msg); }

@@ -62,13 +62,6 @@ namespace Android.Views
 		{
 		}
 
-		public int ChildCount { get { return m_vChildren.Count; } }
-
-		public View GetChildAt(int index)
-		{
-			return m_vChildren[index];
-		}
-
 		public virtual void AddView(View child)
 		{
 			if (child.m_aParent != null)
@@ -185,11 +178,6 @@ namespace Android.Widget
 			m_aDrawable = drawable;
 		}
 
-		public virtual void SetImageResource(int resId)
-		{
-			m_aDrawable = Context.Resources.GetDrawable(resId);
-		}
-
 		internal override string ScreenText { get { return (m_aDrawable == null) ? null : "<" + m_aDrawable.m_sName + ">"; } }
 	}
 
@@ -212,10 +200,6 @@ namespace Android.Widget
 	{
 		public abstract int Count { get; }
 
-		public virtual void NotifyDataSetChanged()
-		{
-		}
-
 		internal virtual string ItemText(int nPosition)
 		{
 			return "";
@@ -226,31 +210,12 @@ namespace Android.Widget
 	{
 		private IList<T> m_vItems;
 
-		public ArrayAdapter(Context context, int textViewResourceId) : this(context, textViewResourceId, new List<T>())
-		{
-		}
-
 		public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects)
 		{
 			m_vItems = objects;
 		}
 
 		public override int Count { get { return m_vItems.Count; } }
-
-		public T GetItem(int position)
-		{
-			return m_vItems[position];
-		}
-
-		public void Add(T @object)
-		{
-			m_vItems.Add(@object);
-		}
-
-		public void Clear()
-		{
-			m_vItems.Clear();
-		}
 
 		internal override string ItemText(int nPosition)
 		{

@@ -47,14 +47,6 @@ namespace Galvira.Util
 			return base.BuildAuthorizationUrl() + "&token_access_type=offline";
 		}
 
-		/// <summary>
-		/// Dropbox keeps client_modified in whole seconds.
-		/// </summary>
-		public override bool SupportsModifiedTimeMilliseconds
-		{
-			get { return false; }
-		}
-
 		//------------------------------------------------------------------------------------------------------
 		// Requests: calls on api.dropboxapi.com take their argument as a JSON body, those on
 		// content.dropboxapi.com in the Dropbox-API-Arg header (non-ASCII escaped, as a header needs).

@@ -54,14 +54,6 @@ namespace Galvira.Util
 			postParameters["scope"] = m_sRequestedScope;
 		}
 
-		/// <summary>
-		/// OneDrive keeps the file system times in whole seconds.
-		/// </summary>
-		public override bool SupportsModifiedTimeMilliseconds
-		{
-			get { return false; }
-		}
-
 		//------------------------------------------------------------------------------------------------------
 		// Requests
 		//------------------------------------------------------------------------------------------------------

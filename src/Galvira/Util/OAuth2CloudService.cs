@@ -63,8 +63,6 @@ namespace Galvira.Util
 		private string m_sName;
 		private string m_sDisplayName;
 		private bool m_fClientAuthHeader;					// client id and secret also go as a Basic auth header
-		private string m_sAppRedirectUrl2;
-		private string m_sAppRedirectUrl3;
 		private string m_sAuthState;
 		private string m_sCodeVerifier;
 		private CloudState m_nPreparedState;				// the operation _Prepare started
@@ -165,8 +163,6 @@ namespace Galvira.Util
 		protected void SetRedirectUrl(string sRedirectUrl, string sUrl2, string sUrl3)
 		{
 			m_sRedirectUrl = sRedirectUrl;
-			m_sAppRedirectUrl2 = sUrl2;
-			m_sAppRedirectUrl3 = sUrl3;
 		}
 
 		//------------------------------------------------------------------------------------------------------
