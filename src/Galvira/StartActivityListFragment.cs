@@ -80,7 +80,11 @@ namespace Galvira
 		private void ListView_ItemClick(object aSender, AdapterView.ItemClickEventArgs aArgs)
 		{
 			WalletInfo aInfo = m_vWallets[aArgs.Position];
-			if (aInfo.SyncState == WalletSyncState.RemoteOnly)
+			WalletSyncState nSyncState = aInfo.SyncState;
+			// A wallet with a newer cloud copy is pulled like one only in the cloud, and the next click
+			// opens it; a keychain merges with the cloud when it is opened.
+			if (nSyncState == WalletSyncState.RemoteOnly
+				|| (nSyncState == WalletSyncState.LocalOutdated && !(aInfo is Quatetec.KeychainInfo)))
 				m_aStartActivity.CloudPullWallet(aInfo);
 			else
 				m_aStartActivity.Select(aInfo);
@@ -92,27 +96,34 @@ namespace Galvira
 			WalletSyncState nSyncState = aInfo.SyncState;
 			BotMenu aMenu = new BotMenu(m_aStartActivity);
 			aMenu.MenuTitle = aInfo.WalletName;
-			_AddMenuItem(aMenu, Resource.String.startactivity_menu_rename);
-			_AddMenuItem(aMenu, Resource.String.startactivity_menu_changepassword);
-			_AddMenuItem(aMenu, Resource.String.startactivity_menu_delete);
+			List<int> vnItems = new List<int>();
+			// Keychains are neither renamed nor have their password changed here.
+			if (!(aInfo is Quatetec.KeychainInfo))
+			{
+				vnItems.Add(Resource.String.startactivity_menu_rename);
+				vnItems.Add(Resource.String.startactivity_menu_changepassword);
+			}
+			vnItems.Add(Resource.String.startactivity_menu_delete);
 			if (m_aWalletManager.CloudAuthorized
 				&& (nSyncState == WalletSyncState.LocalOnly || nSyncState == WalletSyncState.RemoteOutdated))
-				_AddMenuItem(aMenu, Resource.String.startactivity_menu_upload);
+				vnItems.Add(Resource.String.startactivity_menu_upload);
+			foreach (int nResID in vnItems)
+				_AddMenuItem(aMenu, nResID);
 
 			aMenu.Choose(delegate(object aMenuSender, DialogClickEventArgs aClick)
 			{
-				switch (aClick.Which)
+				switch (vnItems[aClick.Which])
 				{
-					case 0:
+					case Resource.String.startactivity_menu_rename:
 						m_aStartActivity.ShowRename(aInfo);
 						break;
-					case 1:
+					case Resource.String.startactivity_menu_changepassword:
 						m_aStartActivity.StartChangePassword(aInfo);
 						break;
-					case 2:
+					case Resource.String.startactivity_menu_delete:
 						_ConfirmDelete(aInfo);
 						break;
-					case 3:
+					case Resource.String.startactivity_menu_upload:
 						m_aStartActivity.CloudPushWallet(aInfo);
 						break;
 				}

@@ -156,21 +156,6 @@ namespace Quatetec
 
 		//------------------------------------------------------------------------------------------------------
 		/// <summary>
-		/// Saves a new entry (and its attachment) of the unlocked keychain; returns its guid.
-		/// </summary>
-		internal string SaveEntry(string sCategory, string sTitle, byte[] vAttachment = null)
-		{
-			string sGuid = Guid.NewGuid().ToString();
-			string sBase = Path.Combine(Path.GetDirectoryName(m_aInfo.FilePath), Name + "_" + sGuid);
-			Entry aEntry = new Entry { Category = sCategory, Title = sTitle, Attachment = vAttachment != null };
-			_Write(sBase + ".spe", EncryptionLayer.Encrypt(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(aEntry)), m_aPassword));
-			if (vAttachment != null)
-				_Write(sBase + ".bin", EncryptionLayer.Encrypt(vAttachment, m_aPassword));
-			return sGuid;
-		}
-
-		//------------------------------------------------------------------------------------------------------
-		/// <summary>
 		/// The local entries that the key opens, by guid.
 		/// </summary>
 		private Dictionary<string, Entry> _ReadEntries()

@@ -164,6 +164,40 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void AWalletWithANewerCloudCopyIsPulledOnAClickAndThenOpensWithTheNewPasswordOnly()
+		{
+			string sHome, sOther, sCloudFile = _CloudFile("google/Home.wlt");
+			using (TestApp aApp = _Launch())
+			{
+				sHome = aApp.HomeDir;
+				sOther = Path.Combine(aApp.DocumentsDir, "Other.wlt");
+				_Connect(aApp, 1);
+				_NewWallet(aApp, "Home", "secret1");
+				_NewWallet(aApp, "Other", "secret2");
+				_WaitForTheListing(aApp);
+				aApp.Run("hold startactivity_walletlist 0");
+				aApp.Run("choose 3");
+				aApp.WaitFor("Home (SynchronizedNeedsPush)");
+			}
+			// Another device has changed the password and uploaded the wallet.
+			File.Copy(sOther, sCloudFile, true);
+			File.SetLastWriteTimeUtc(sCloudFile, DateTime.UtcNow.AddHours(1));
+			using (TestApp aApp = _Launch(sHome))
+			{
+				aApp.WaitFor("Home (LocalOutdated)");
+				aApp.Run("item startactivity_walletlist 0");
+				aApp.WaitFor("Home (Synchronized");
+				aApp.Run("item startactivity_walletlist 0");
+				aApp.Run("type startactivity_login_password secret1");
+				Assert.Contains("ErrorWrongPassword", aApp.Run("tap startactivity_login_ok"));
+				aApp.Run("button positive");
+				aApp.Run("type startactivity_login_password secret2");
+				aApp.Run("tap startactivity_login_ok");
+				aApp.WaitFor("[MainActivity]");
+			}
+		}
+
+		[Fact]
 		public void DisconnectFromTheMenuForgetsTheService()
 		{
 			File.WriteAllText(_CloudFile("google/Travel.wlt"), "x");

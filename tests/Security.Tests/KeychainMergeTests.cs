@@ -116,7 +116,7 @@ namespace Security.Tests
 			{
 				sHomeA = aApp.HomeDir;
 				_Make(aApp, "Banking", "Email");
-				_Open(aApp, aInfo => aInfo.Keychain.SaveEntry("Email", "Photo", new byte[] { 1, 2, 3 }));
+				_Open(aApp, aInfo => KeychainFiles.SaveEntry(aInfo, "secret", "Email", "Photo", new byte[] { 1, 2, 3 }));
 				_Open(aApp);
 				Assert.Equal(new[] { 1, 3, 1 }, new[] { _CloudCount("Keys.spm"), _CloudCount("Keys_*.spe"), _CloudCount("Keys_*.bin") });
 			}
@@ -126,7 +126,7 @@ namespace Security.Tests
 				Assert.Contains("Banking", sScreen);
 				Assert.Contains("Email", sScreen);
 				Assert.Single(Directory.GetFiles(aApp.DocumentsDir, "Keys_*.bin"));
-				_Open(aApp, aInfo => aInfo.Keychain.SaveEntry("Travel", "Train"));
+				_Open(aApp, aInfo => KeychainFiles.SaveEntry(aInfo, "secret", "Travel", "Train"));
 				_Open(aApp);
 			}
 			using (TestApp aApp = _Launch(sHomeA))
@@ -146,7 +146,7 @@ namespace Security.Tests
 				sFirstContainer = Path.GetFileName(Directory.GetFiles(Path.Combine(m_sDataDir, "google"), "*.entries")[0]);
 
 				KeychainFiles.SetClock(TimeSpan.FromMinutes(1));
-				_Open(aApp, aOpen => { for (int i = 0; i < 10; i++) aOpen.Keychain.SaveEntry("Travel", "Trip " + i); });
+				_Open(aApp, aOpen => { for (int i = 0; i < 10; i++) KeychainFiles.SaveEntry(aOpen, "secret", "Travel", "Trip " + i); });
 				_Open(aApp);
 				Assert.Equal(new[] { 1, 0 }, new[] { _CloudCount("Keys_*.entries"), _CloudCount("Keys_*.spe") });
 				Assert.Equal(0, _CloudCount(sFirstContainer));
@@ -167,7 +167,7 @@ namespace Security.Tests
 			{
 				sHomeA = aApp.HomeDir;
 				KeychainInfo aInfo = _Make(aApp, "Banking");
-				aApp.Device.Invoke(() => sGuid = aInfo.Keychain.SaveEntry("Email", "Mail"));
+				aApp.Device.Invoke(() => sGuid = KeychainFiles.SaveEntry(aInfo, "secret", "Email", "Mail"));
 				_Open(aApp);
 			}
 			using (TestApp aApp = _Launch(null))
@@ -195,7 +195,7 @@ namespace Security.Tests
 				Assert.False(File.Exists(Path.Combine(aApp.DocumentsDir, "Keys_" + sGuid + ".spe")));
 
 				aApp.Run("hold startactivity_walletlist 0");
-				aApp.Run("choose 2");
+				aApp.Run("choose 0");
 				aApp.Run("button positive");
 				_WaitSynced(aApp);
 				Assert.Equal(new[] { 1, 0, 0 }, new[] { _CloudCount("Keys.deleted"), _CloudCount("Keys.spm"), _CloudCount("Keys_*") });

@@ -1,15 +1,17 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using Galvira;
 using Newtonsoft.Json.Linq;
 using Quatetec;
+using Quatetec.Encryption;
 using Xunit;
 
 namespace Security.Tests
 {
 	/// <summary>
-	/// Keychains made once through KeychainInfo/KeychainEx on a device of their own: "Future" (header
+	/// Keychains made once through WalletManager and SaveEntry on a device of their own: "Future" (header
 	/// version 2), "Guarded" (header asks for 2FA), "Keys" (10 entries in two categories, an attachment
 	/// and a container).
 	/// </summary>
@@ -26,7 +28,7 @@ namespace Security.Tests
 				aApp.Device.Invoke(() =>
 				{
 					KeychainInfo aKeys = Make("Keys", "secret", "Banking", "Email", "Banking", "Email", "Banking", "Email", "Banking", "Email", "Banking");
-					aKeys.Keychain.SaveEntry("Email", "Photo", new byte[] { 1, 2, 3 });
+					SaveEntry(aKeys, "secret", "Email", "Photo", new byte[] { 1, 2, 3 });
 					new KeychainContainerFile(aKeys, Main.WalletManager.ModifiedTimes).CreateFile();
 					_SetHeader(Make("Guarded", "secret", "Banking"), "TwoFactor", true);
 					_SetHeader(Make("Future", "secret", "Banking"), "Version", 2);
@@ -49,8 +51,33 @@ namespace Security.Tests
 		{
 			KeychainInfo aInfo = (KeychainInfo)Main.WalletManager.CreateWallet(sName + ".spm", sPassword, true);
 			foreach (string sCategory in vsCategories)
-				aInfo.Keychain.SaveEntry(sCategory, sCategory + " entry");
+				SaveEntry(aInfo, sPassword, sCategory, sCategory + " entry");
 			return aInfo;
+		}
+
+		/// <summary>
+		/// Saves a new entry (and its attachment) as KeychainEx reads it: {Category, Title, Attachment}
+		/// encrypted with the key of the password and the header's salt, each file's save time recorded
+		/// so that the merge pushes it. Returns the entry's guid.
+		/// </summary>
+		internal static string SaveEntry(KeychainInfo aInfo, string sPassword, string sCategory, string sTitle, byte[] vAttachment = null)
+		{
+			CPassword aPassword = new CPassword();
+			aPassword.salt = Convert.FromBase64String((string)JObject.Parse(File.ReadAllText(aInfo.FilePath))["Salt"]);
+			aPassword.Assign(sPassword);
+			string sGuid = Guid.NewGuid().ToString();
+			string sBase = Path.Combine(Path.GetDirectoryName(aInfo.FilePath), aInfo.WalletName + "_" + sGuid);
+			JObject aEntry = new JObject { ["Category"] = sCategory, ["Title"] = sTitle, ["Attachment"] = vAttachment != null };
+			_Write(sBase + ".spe", EncryptionLayer.Encrypt(Encoding.UTF8.GetBytes(aEntry.ToString()), aPassword));
+			if (vAttachment != null)
+				_Write(sBase + ".bin", EncryptionLayer.Encrypt(vAttachment, aPassword));
+			return sGuid;
+		}
+
+		private static void _Write(string sFilePath, byte[] vData)
+		{
+			File.WriteAllBytes(sFilePath, vData);
+			Main.WalletManager.OnKeychainEntrySaved(sFilePath);
 		}
 
 		private static void _SetHeader(KeychainInfo aInfo, string sKey, JToken aValue)
@@ -116,13 +143,18 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void TwoFactorKeychainIsRefusedBeforeTheLogin()
+		public void TwoFactorKeychainIsRefusedBeforeTheLoginAndItsMenuOffersNoPasswordChange()
 		{
 			using (TestApp aApp = _Launch())
 			{
 				string sScreen = aApp.Run("item startactivity_walletlist 1");
 				Assert.Contains(_Text(aApp, Resource.String.startactivity_login_cannotopen2fa), sScreen);
 				Assert.DoesNotContain("startactivity_login_password", sScreen);
+				aApp.Run("button positive");
+
+				// Change password would lead to the login, Rename does nothing for a keychain.
+				sScreen = aApp.Run("hold startactivity_walletlist 1");
+				Assert.EndsWith("title: Guarded\n  0. " + _Text(aApp, Resource.String.startactivity_menu_delete), sScreen.TrimEnd());
 			}
 		}
 
@@ -145,7 +177,7 @@ namespace Security.Tests
 				Func<string, int> fnCount = sPattern => Directory.GetFiles(aApp.DocumentsDir, sPattern).Length;
 				Assert.Equal(new[] { 1, 10, 1, 1 }, new[] { fnCount("Keys.spm"), fnCount("Keys_*.spe"), fnCount("Keys_*.bin"), fnCount("Keys_*.entries") });
 				aApp.Run("hold startactivity_walletlist 2");
-				aApp.Run("choose 2");
+				aApp.Run("choose 0");
 				string sScreen = aApp.Run("button positive");
 				Assert.DoesNotContain("Keys", sScreen);
 				Assert.Empty(Directory.GetFiles(aApp.DocumentsDir, "Keys*"));
