@@ -140,8 +140,8 @@ namespace Galvira
                 m_aWebView.StopLoading();
                 // Blanking the page is skipped when the blank page itself starts, so LoadUrl does
                 // not call itself in a loop.
-                if(url != "about: blank")
-                    m_aWebView.LoadUrl("about: blank");
+                if(url != "about:blank")
+                    m_aWebView.LoadUrl("about:blank");
                 m_bCodeReceived = true;
             }
         }
@@ -327,13 +327,16 @@ namespace Galvira
                     aIntent.SetFlags(ActivityFlags.NoHistory | ActivityFlags.NewTask | ActivityFlags.ExcludeFromRecents);  // no multiple instances of authenticate
                     try
                     {
-                        // A missing browser only gets logged; the screen stays in the
-                        // temporary-credentials state.
+                        // A missing browser is shown and the sign-in cancelled, so it can be
+                        // started again.
                         StartActivity(aIntent);                     // Browser
                     }
                     catch (Exception ex)
                     {
                         Log.Error(LOGTAG, "OAuth_Authorization: " + ex.Message);
+                        MsgBox.ShowError(ex.Message);
+                        Cloud.Cancel();
+                        _UpdateState();
                     }
                 }
             }

@@ -334,7 +334,7 @@ namespace Galvira
 
             App.Singleton.Logging.Log("Container: Extract DeletedEntries count: " + (m_vDeletedEntries == null ? "null" : m_vDeletedEntries.Count.ToString()));
             // The header is parsed only once per object; later calls reuse the cached entries and
-            // extract nothing.
+            // extract nothing. A failed parse leaves none, so the next call reads it again.
             if (m_vEntries != null)
                 return true;
             m_vEntries = new Dictionary<string, KeychainContainerFileEntry>();
@@ -354,6 +354,7 @@ namespace Galvira
                     if(aHeader==null)
                     {
                         App.Singleton.Logging.Message("Error loading init file header. No Array", true, false);
+                        m_vEntries = null;
                         return false;
                     }
                     nMaxEntries = aHeader.Length;
@@ -415,6 +416,7 @@ namespace Galvira
             }
             catch (Exception ex) {
                 App.Singleton.Logging.Exception(ex, "Cannot read or open init file.");
+                m_vEntries = null;
                 return false;
             }
 
@@ -503,8 +505,8 @@ namespace Galvira
                 fsContainer.Write(vbHeaderSizeAsBytes);
                 fsContainer.Write(headerBytes);
 
-                // writePos follows the header sizes; an entry whose reads all fail is left out,
-                // but its header size stays, which shifts where later entries are read from.
+                // writePos follows the header sizes; an entry whose reads all fail fails the
+                // container, as the header lists its size.
                 int writePos = 4 + headerSize;
                 foreach (var file in vFiles)
                 {
@@ -521,14 +523,21 @@ namespace Galvira
                         {
                             App.Singleton.Logging.Exception(ex, "Read/Write entry " + count.ToString());
                             count++;
+                            if (count == 3)
+                                throw;
                         }
                     } while (count < 3);
                 }
 
                 fsContainer.Close();
             }
-            catch (IOException ex) {
+            catch (Exception ex) {
                 App.Singleton.Logging.Exception(ex, "Cannot write init file.");
+                // A partly written container would be read at the header's sizes, so it goes.
+                if (fsContainer != null) {
+                    fsContainer.Close();
+                    File.Delete(sFilePath);
+                }
                 m_vEntries = null;
                 return false;
             }

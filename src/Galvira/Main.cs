@@ -89,6 +89,8 @@ namespace Galvira
             // "Home".
             g_aWallet = Wallet.CreateWallet(g_aModel, aSubFile, Path.GetFileNameWithoutExtension(aSubFile.Filename));
             g_aWallet.CreateDefaultContent();
+            g_aKeychainInfo = null;
+            g_aMainState    = new BotWallet.MainState(g_aWallet);
         }
 
         /// <summary>
@@ -126,6 +128,8 @@ namespace Galvira
                 if (aSubFile != null)
                     g_aWallet.FlushFolders();
                 g_aWallet = null;
+                g_aMainState = null;
+                g_aKeychainInfo = null;
             }
         }
     }

@@ -241,12 +241,15 @@ namespace Galvira
                 // stack and the recents list once the user leaves it.
                 aIntent.SetFlags(ActivityFlags.NoHistory | ActivityFlags.NewTask | ActivityFlags.ExcludeFromRecents);
 
-                // If no app can open the URL, StartActivity throws. The failure is only logged and
-                // the screen stays waiting.
+                // If no app can open the URL, StartActivity throws. The failure is shown and the
+                // sign-in cancelled, so it can be started again.
                 try { StartActivity(aIntent); }
                 catch (Exception  exception)
                 {
                     Log.Error(LOGTAG, "OAuth_Authorization: " + exception.Message);
+                    MsgBox.ShowError(exception.Message);
+                    m_aOAuth.Cancel();
+                    _UpdateState();
                 }
             }
         }

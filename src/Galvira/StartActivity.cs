@@ -733,9 +733,10 @@ namespace Galvira
 				// model.
 				nOpen = (m_aWalletInfo as Quatetec.KeychainInfo
 					).StartOpen(sPassword, WalletManager.IsOnline(false));
-				// Set before the result is known, so the async handlers keep the progress dialog
-				// open until the keychain has been opened.
-				m_bOpenKeychainOnFinishSync = true;
+				// Set when a login goes on to open the keychain (now or after the merge), so the
+				// async handlers keep the progress dialog open until the keychain has been opened.
+				m_bOpenKeychainOnFinishSync = m_nState == StartActivityState.Login
+					&& (nOpen == SubFileResult.Pending || nOpen == SubFileResult.NoError);
 				if (nOpen == SubFileResult.Pending)
 				{
 					WalletManager.CloudStartMergeKeychainEntries();
@@ -753,7 +754,7 @@ namespace Galvira
 					// on in the background.
 					nOpen = SubFileResult.NoError;
 				}
-				else if (nOpen == SubFileResult.NoError)
+				else if (nOpen == SubFileResult.NoError && m_nState == StartActivityState.Login)
 				{
 					_FinishMerge(false);
 					return true;
@@ -1054,7 +1055,7 @@ namespace Galvira
 			{
 				case RequestStorageId:
 				{
-					if (grantResults[0] == Permission.Granted)
+					if (grantResults.Length > 0 && grantResults[0] == Permission.Granted)
 					{
 					}
 				} break;
@@ -1105,7 +1106,7 @@ namespace Galvira
 					Resource.String.startactivity_openwallet);
 
 				// OpenModel runs on a worker thread; the continuation runs on the UI thread to
-				// start the main activity, and it runs even if the open throws.
+				// start the main activity, or to show the error when the open threw.
 				System.Threading.Tasks.Task.Factory.StartNew(
 					() =>
 					{
@@ -1117,7 +1118,10 @@ namespace Galvira
 					{
 						m_bOpenKeychainOnFinishSync = false;
 						_DisposeProgressDialog();
-						_StartMainActivity();
+						if (task.Exception != null)
+							MsgBox.ShowError(task.Exception.InnerException.ToString());
+						else
+							_StartMainActivity();
 					},
 					System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()
 				);

@@ -735,9 +735,7 @@ namespace Galvira
           // A wallet with neither a local file nor a cloud file is dropped from the list.
           bool nRemove = !aInfo.IsAvailable && aInfo.CloudFile == null;
           string sDeleteMarkerFileName = Path.GetFileNameWithoutExtension(aInfo.FileName) + ".deleted";
-          // m_vCloudFiles is not checked for null here; a null list throws and the empty catch
-          // ends the refresh early.
-          bool bDeleteMarkerFileFound = m_vCloudFiles.ContainsKey(sDeleteMarkerFileName);
+          bool bDeleteMarkerFileFound = m_vCloudFiles != null && m_vCloudFiles.ContainsKey(sDeleteMarkerFileName);
           // Remove all local keychains when there is a .delete file and a local file
           if (bDeleteMarkerFileFound && vFiles != null)
           {

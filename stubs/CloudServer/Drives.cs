@@ -27,7 +27,7 @@ namespace CloudServer
 
 		private void _Dropbox(Request r)
 		{
-			if (!_Authorized(r, "dropbox", false))
+			if (!_Authorized(r, "dropbox"))
 				return;
 			string sRoot = _Folder("dropbox"), sCall = r.Host + r.Path;
 			string sArg = sCall.StartsWith("content.") ? (r.Header("Dropbox-API-Arg") ?? r.Param("arg")) : Encoding.UTF8.GetString(r.Body);
@@ -119,7 +119,7 @@ namespace CloudServer
 
 		private void _Graph(Request r)
 		{
-			if (!_Authorized(r, "microsoft", false))
+			if (!_Authorized(r, "microsoft"))
 				return;
 			string sFolder = _Folder("microsoft"), sCall = r.Path, sName = null, sAction = "";
 			const string PREFIX = "/v1.0/me/drive/";

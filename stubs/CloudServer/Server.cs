@@ -356,24 +356,13 @@ namespace CloudServer
 		}
 
 		/// <summary>
-		/// Checks "Authorization: Bearer TOKEN" (the token Base64-encoded when fBase64); answers 401 when it fails.
+		/// Checks "Authorization: Bearer TOKEN"; answers 401 when it fails.
 		/// </summary>
-		private bool _Authorized(Request r, string sService, bool fBase64)
+		private bool _Authorized(Request r, string sService)
 		{
 			string sHeader = r.Header("Authorization"), sToken = null;
 			if (sHeader != null && sHeader.StartsWith("Bearer "))
-			{
 				sToken = sHeader.Substring(7).Trim();
-				try
-				{
-					if (fBase64)
-						sToken = Encoding.UTF8.GetString(Convert.FromBase64String(sToken));
-				}
-				catch (FormatException)
-				{
-					sToken = null;
-				}
-			}
 			if (_Find(sToken, "access", sService, null) != null)
 				return true;
 			r.Context.Response.AddHeader("WWW-Authenticate", "Bearer error=\"invalid_token\"");
@@ -386,7 +375,7 @@ namespace CloudServer
 
 		private void _Google(Request r)
 		{
-			if (!_Authorized(r, "google", false))
+			if (!_Authorized(r, "google"))
 				return;
 			string sFolder = _Folder("google");
 			string[] vsPath = r.Path.Trim('/').Split('/');
@@ -494,7 +483,7 @@ namespace CloudServer
 
 		private void _Magenta(Request r)
 		{
-			if (!_Authorized(r, "magenta", true))
+			if (!_Authorized(r, "magenta"))
 				return;
 			string sRoot = _Folder("magenta"), sCall = r.Path.Trim('/');
 			if (sCall == "2.1/dir")

@@ -206,5 +206,25 @@ namespace Security.Tests
 				Assert.Empty(Directory.GetFiles(aApp.DocumentsDir, "Keys*.sp*"));
 			}
 		}
+
+		/// <summary>A refused login opens no keychain later: an upload after it ends its progress.</summary>
+		[Fact]
+		public void AfterAWrongPasswordAnUploadOfTheKeychainEndsItsProgress()
+		{
+			using (TestApp aApp = _Launch(null))
+			{
+				_Make(aApp, "Banking");
+				aApp.Run("item startactivity_walletlist 0");
+				aApp.Run("type startactivity_login_password wrong");
+				Assert.Contains("ErrorWrongPassword", aApp.Run("tap startactivity_login_ok"));
+				aApp.Run("button positive");
+				aApp.Run("back");
+				aApp.Run("hold startactivity_walletlist 0");
+				aApp.Run("choose 1");
+				_WaitSynced(aApp);
+				Assert.True(aApp.Device.WaitFor(s => !s.Contains("(in progress)")), "the upload's progress stays");
+				Assert.Equal(1, _CloudCount("Keys.spm"));
+			}
+		}
 	}
 }

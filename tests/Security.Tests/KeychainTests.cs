@@ -60,7 +60,7 @@ namespace Security.Tests
 		/// encrypted with the key of the password and the header's salt, each file's save time recorded
 		/// so that the merge pushes it. Returns the entry's guid.
 		/// </summary>
-		internal static string SaveEntry(KeychainInfo aInfo, string sPassword, string sCategory, string sTitle, byte[] vAttachment = null)
+		internal static string SaveEntry(KeychainInfo aInfo, string sPassword, string sCategory, string sTitle, byte[] vAttachment = null, string sJson = null)
 		{
 			CPassword aPassword = new CPassword();
 			aPassword.salt = Convert.FromBase64String((string)JObject.Parse(File.ReadAllText(aInfo.FilePath))["Salt"]);
@@ -68,7 +68,7 @@ namespace Security.Tests
 			string sGuid = Guid.NewGuid().ToString();
 			string sBase = Path.Combine(Path.GetDirectoryName(aInfo.FilePath), aInfo.WalletName + "_" + sGuid);
 			JObject aEntry = new JObject { ["Category"] = sCategory, ["Title"] = sTitle, ["Attachment"] = vAttachment != null };
-			_Write(sBase + ".spe", EncryptionLayer.Encrypt(Encoding.UTF8.GetBytes(aEntry.ToString()), aPassword));
+			_Write(sBase + ".spe", EncryptionLayer.Encrypt(Encoding.UTF8.GetBytes(sJson ?? aEntry.ToString()), aPassword));
 			if (vAttachment != null)
 				_Write(sBase + ".bin", EncryptionLayer.Encrypt(vAttachment, aPassword));
 			return sGuid;
@@ -139,6 +139,17 @@ namespace Security.Tests
 				sScreen = aApp.WaitFor("[MainActivity]");
 				Assert.Contains("Banking", sScreen);
 				Assert.Contains("Email", sScreen);
+			}
+		}
+
+		[Fact]
+		public void AnEntryThatCannotBeReadShowsTheErrorInsteadOfTheMainScreen()
+		{
+			using (TestApp aApp = _Launch())
+			{
+				aApp.Device.Invoke(() => KeychainFiles.SaveEntry((KeychainInfo)Main.WalletManager.FindWallet("Keys.spm"), "secret", null, null, null, "{"));
+				_Login(aApp, 2, "secret");
+				Assert.DoesNotContain("[MainActivity]", aApp.WaitFor("Newtonsoft.Json"));
 			}
 		}
 

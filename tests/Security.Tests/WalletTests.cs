@@ -19,6 +19,7 @@ namespace Security.Tests
 			aApp.Run("type startactivity_setpassword_password " + sPassword);
 			aApp.Run("tap startactivity_setpassword_ok");
 			Assert.Contains("0. " + sName + "\n  1. Categories\n  2. General", aApp.WaitFor("[MainActivity]"));
+			Assert.True(_WalletOpen(aApp));
 			aApp.Run("back");
 			aApp.WaitFor(sName + " (LocalOnly)");
 		}
@@ -33,7 +34,8 @@ namespace Security.Tests
 		private static bool _WalletOpen(TestApp aApp)
 		{
 			bool fOpen = false;
-			aApp.Device.Invoke(() => fOpen = Galvira.Main.Wallet != null);
+			// The main state wraps the current wallet.
+			aApp.Device.Invoke(() => fOpen = Galvira.Main.Wallet != null && Galvira.Main.MainState?.Wallet == Galvira.Main.Wallet);
 			return fOpen;
 		}
 
@@ -69,6 +71,7 @@ namespace Security.Tests
 				aApp.Run("back");
 				aApp.WaitFor("0. Home (LocalOnly)");
 				Assert.False(_WalletOpen(aApp));
+				_Create(aApp, "Zeta", "secret3");
 			}
 		}
 

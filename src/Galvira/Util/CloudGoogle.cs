@@ -247,6 +247,8 @@ namespace Galvira.Util
 						}
 					}
 				}
+				// The push ends with the error, as a failed upload does.
+				OnCancelledComplete(new AsyncCompletedEventArgs(e, false, "UPLOAD_FILE"));
 			}
 		}
 		/// <summary>
@@ -334,10 +336,16 @@ namespace Galvira.Util
 		}
 		private void _DeleteFile_DeleteFile(string sId)
 		{
+			// The lookup passes "" when the file is missing; a delete with it would target the
+			// files collection itself.
+			if (sId == "")
+			{
+				State = CloudState.Authorized;
+				OnDeleteFileCompleted(new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, new AsyncCompletedEventArgs(new Exception("File not found"), false, "FILE_NOT_FOUND")));
+				return;
+			}
 			SetupWebClientAuthHeaders();
 			
-			// Deleting with an empty ID would target the files collection itself; the lookup
-			// passes "" when the file is missing.
 			string sUrl = "https://www.googleapis.com/drive/v2/files/" + sId;
 			_UploadString(new Uri(sUrl), "DELETE", "", "DELETE_FILE");
 		}
@@ -525,6 +533,8 @@ namespace Galvira.Util
 				File.Delete(sLocalFile);
 				File.Move(sDestinationFile, sLocalFile);
 			}
+			else
+				File.Delete(sDestinationFile);
 
 			State = GetAuthState();
 			OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
@@ -566,8 +576,8 @@ namespace Galvira.Util
 					// FFF makes the fraction optional, so both "2020-01-01T10:00:00Z" and
 					// "…:00.123Z" parse.
 					cloudFile.Modified = DateTime.ParseExact(sFileModified, "yyyy-MM-ddTHH:mm:ss.FFFZ", CultureInfo.InvariantCulture);
-					// ParseExact without a styles flag ignores the Z and returns an unspecified
-					// kind, which ToUniversalTime treats as local time.
+					// The Z in the format reads the time as UTC and gives it as local time, which
+					// ToUniversalTime turns back into UTC.
 					cloudFile.Modified = cloudFile.Modified.ToUniversalTime();
 				}
 				catch (FormatException)

@@ -97,10 +97,7 @@ namespace Galvira.Util
     // Access token is needed in all web requests
     protected override void SetupWebClientAuthHeaders()
     {
-      // The token is Base64-encoded from its UTF-8 bytes before it goes into the Bearer header.
-      // For example, a token "ab" is sent as "Bearer YWI=".
-      string encodedtoken = Convert.ToBase64String(Encoding.UTF8.GetBytes(m_sAccessToken));
-      m_aWebClient.Headers[HttpRequestHeader.Authorization] = "Bearer " + encodedtoken;
+      m_aWebClient.Headers[HttpRequestHeader.Authorization] = "Bearer " + m_sAccessToken;
     }
 
     protected override void _Prepare_RefreshToken()
@@ -212,6 +209,8 @@ namespace Galvira.Util
           }
 
         }
+        // The push ends with the error, as a failed upload does.
+        OnCancelledComplete(new AsyncCompletedEventArgs(ex, false, "UPLOAD_FILE"));
       }
     }
 
@@ -541,13 +540,15 @@ namespace Galvira.Util
       string sDest = vsTempFiles[1];
 
       // The destination is replaced only when the download succeeded, so a failed or cancelled
-      // pull leaves the previous file in place.
+      // pull leaves the previous file in place and the temp file goes.
       if (e.Error == null && !e.Cancelled)
       {
         // File.Move throws if the target already exists, so the old file is deleted first.
         File.Delete(sDest);
         File.Move(sTemp, sDest);
       }
+      else
+        File.Delete(sTemp);
 
       // The state is reset before the event fires, so handlers of the event can start a new
       // operation.

@@ -136,7 +136,7 @@ namespace Galvira.Util
 
 		/// <summary>
 		/// The download went to a temp file (UserState: temp path, destination), which replaces the
-		/// destination when it succeeded.
+		/// destination when it succeeded; otherwise the temp file goes.
 		/// </summary>
 		protected virtual void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
@@ -146,6 +146,8 @@ namespace Galvira.Util
 				File.Delete(vsFiles[1]);
 				File.Move(vsFiles[0], vsFiles[1]);
 			}
+			else
+				File.Delete(vsFiles[0]);
 			State = GetAuthState();
 			OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
 		}
