@@ -118,7 +118,7 @@ namespace Quatetec
                 var addresses = Dns.GetHostEntry(ntpServer).AddressList;
 
                 //The UDP port number assigned to NTP is 123
-                var ipEndPoint = new IPEndPoint(addresses[0], 123);
+                var ipEndPoint = new IPEndPoint(Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
                 //NTP uses UDP
 
                 using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram,

@@ -82,7 +82,7 @@ namespace Quatetec.Helper
 
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     nvc.Add(singlePair[0], Uri.UnescapeDataString(singlePair[1]));
@@ -108,7 +108,7 @@ namespace Quatetec.Helper
 
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     dict[singlePair[0]] = Uri.UnescapeDataString(singlePair[1]);
@@ -176,7 +176,7 @@ namespace Quatetec.Helper
             {
                 webResponse = (HttpWebResponse)webRequest.GetResponse();
             }
-            catch (WebException e)
+            catch (WebException e) when (e.Response != null)
             {
                 webResponse = (HttpWebResponse)e.Response;
             }
@@ -232,10 +232,10 @@ namespace Quatetec.Helper
 
             WebHeaderCollection headers = new WebHeaderCollection();
             headers[HttpRequestHeader.Host] = uri.Host + ":" + uri.Port;
-            headers[HttpRequestHeader.Connection] = "keep-alive";
-            headers[HttpRequestHeader.AcceptEncoding] = "deflate";
+            headers[HttpRequestHeader.Connection] = "close";
+            headers[HttpRequestHeader.AcceptEncoding] = "identity";
             headers[HttpRequestHeader.CacheControl] = "max-age=0";
-            headers[HttpRequestHeader.Connection] = "keep-alive";
+            headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
             string response = null;
@@ -260,10 +260,10 @@ namespace Quatetec.Helper
                     StringBuilder messageData = new StringBuilder();
 
                     int bytes = -1;
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
                     do
                     {
                         bytes = s.Read(data, 0, data.Length);
-                        Decoder decoder = Encoding.UTF8.GetDecoder();
                         char[] chars = new char[decoder.GetCharCount(data, 0, bytes)];
                         decoder.GetChars(data, 0, bytes, chars, 0);
                         messageData.Append(chars);
