@@ -57,6 +57,7 @@ namespace Security.Tests
 
 		/// <summary>
 		/// Saves a new entry (and its attachment) as KeychainEx reads it: {Category, Title, Attachment}
+		/// (or the text sJson)
 		/// encrypted with the key of the password and the header's salt, each file's save time recorded
 		/// so that the merge pushes it. Returns the entry's guid.
 		/// </summary>
