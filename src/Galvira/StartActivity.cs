@@ -525,40 +525,40 @@ namespace Galvira
 		//---------------------------------------------------------------------
 		internal void ShowCloudMenu()
 		{
-			BotMenu m_aMenu = new BotMenu(this);
-			m_aMenu.MenuTitle = GetString(Resource.String.settings_cloud_settings_title);
+			BotMenu aMenu = new BotMenu(this);
+			aMenu.MenuTitle = GetString(Resource.String.settings_cloud_settings_title);
 
 			if (m_aWalletManager.Cloud == null)
 			{
 				BotMenuItem aItem1 = new BotMenuItem();
 				aItem1.Text = GetCloudStringByName("startactivity_connection", "Dropbox2");
-				m_aMenu.AddItem(aItem1);
+				aMenu.AddItem(aItem1);
 
 				BotMenuItem aItem2 = new BotMenuItem();
 				aItem2.Text = GetCloudStringByName("startactivity_connection", "Google");
-			    m_aMenu.AddItem(aItem2);
+			    aMenu.AddItem(aItem2);
 
 				BotMenuItem aItem3 = new BotMenuItem();
 				aItem3.Text = GetCloudStringByName("startactivity_connection", "Microsoft");
-			    m_aMenu.AddItem(aItem3);
+			    aMenu.AddItem(aItem3);
 
 				BotMenuItem aItem4 = new BotMenuItem();
 				aItem4.Text = GetCloudStringByName("startactivity_connection", "Magenta".ToLower());
-			    m_aMenu.AddItem(aItem4);
+			    aMenu.AddItem(aItem4);
 			}
 
 			if (m_aWalletManager.Cloud != null)
 			{
 				BotMenuItem aDisconnectItem = new BotMenuItem();
 				aDisconnectItem.Text = GetString(Resource.String.startactivity_connection_clouddisconnect);
-				m_aMenu.AddItem(aDisconnectItem);
+				aMenu.AddItem(aDisconnectItem);
 			}
 
 			// With a cloud connected, the menu holds only the disconnect item, so index 0 means
 			// disconnect.
 			if (m_aWalletManager.Cloud != null)
 			{
-				m_aMenu.Choose(delegate(Object aSender, DialogClickEventArgs aClick)
+				aMenu.Choose(delegate(Object aSender, DialogClickEventArgs aClick)
 				{
 					int i = aClick.Which;
 					switch (i)
@@ -572,7 +572,7 @@ namespace Galvira
 			}
 			else
 			{
-				m_aMenu.Choose(delegate(Object aSender, DialogClickEventArgs aClick)
+				aMenu.Choose(delegate(Object aSender, DialogClickEventArgs aClick)
 				{
 					// Indexes follow the insertion order of the four items above; case 4 has no
 					// item in this menu.
@@ -768,17 +768,15 @@ namespace Galvira
 					MsgBox.ShowError(aOpenException.ToString());
 			}
 
-			// The cases use offsets from ErrorArgument: 0 is ErrorArgument itself, and 4 is taken
-			// as success; the switch depends on the order of the SubFileResult values.
-			switch ((int)nOpen - (int)SubFileResult.ErrorArgument)
+			switch (nOpen)
 			{
-				case 0:
+				case SubFileResult.ErrorArgument:
 					MsgBox.ShowError(Resource.String.startactivity_login_invalidpasswordarg);
 					break;
-				case 3:
+				case SubFileResult.ErrorUnsupportedKeychain:
 					MsgBox.ShowError(Resource.String.startactivity_login_unsupportedkeychain);
 					break;
-				case 4:
+				case SubFileResult.NoError:
 					if (m_nState == StartActivityState.Login)
 					{
 						// A keychain starts the main activity from _FinishMerge once its model is
@@ -1004,7 +1002,7 @@ namespace Galvira
 		private async
 		Task TryToGetPermissions()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				// Skips the request for 2 seconds after the last result and while a request is
 				// open, because OnCreate and OnResume both call this and closing the dialog

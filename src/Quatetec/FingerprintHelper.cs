@@ -31,7 +31,7 @@ namespace Quatetec
 
 		public static Exception m_aLastException = null;
 
-		private AlertDialog m_aDialogBuilder;
+		private AlertDialog m_aDialog;
 		private CancellationSignal m_sig;
 
 		QuatetecFingerprintCallbackHandler m_callbackHandler;
@@ -44,7 +44,7 @@ namespace Quatetec
 			
 			try
 			{
-				if ((int)Build.VERSION.SdkInt < 23)
+				if (Build.VERSION.SdkInt < BuildVersionCodes.M)
 					return false; // Operating system to old
 
 				var fingerprintManager = context.GetSystemService("fingerprint") as FingerprintManager;
@@ -88,7 +88,7 @@ namespace Quatetec
 
 		public bool Start()
 		{
-			if ((int)Build.VERSION.SdkInt < 23)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.M)
 				return false; // Operating system to old
 
 			var fingerprintManager = m_context.GetSystemService("fingerprint") as FingerprintManager;
@@ -123,16 +123,16 @@ namespace Quatetec
 
 			builder.SetMessage(Resource.String.finger_print_dialog_touch_sensor);
 
-			m_aDialogBuilder = builder.Create();
+			m_aDialog = builder.Create();
 
-			m_aDialogBuilder.Show();
+			m_aDialog.Show();
 
 			return true;
 		}
 
 		public override void OnAuthenticationSucceeded(FingerprintManager.AuthenticationResult result)
 		{
-			m_aDialogBuilder.Dismiss();
+			m_aDialog.Dismiss();
 
 			// Let the user know that the authentication was successful
 			if (result.CryptoObject.Cipher != null)
@@ -168,7 +168,7 @@ namespace Quatetec
 		{
 			Android.Util.Log.Error(TAG, "OnAuthenticationError");
 
-			m_aDialogBuilder.Dismiss();
+			m_aDialog.Dismiss();
 
 			m_callbackHandler.OnFingerprintResult(ResultCode.Cancel);
 		}
@@ -177,7 +177,7 @@ namespace Quatetec
 		{
 			Android.Util.Log.Error(TAG, "OnAuthenticationFailed");
 
-			m_aDialogBuilder.SetMessage(m_context.GetString(Resource.String.finger_print_dialog_unrecognized));
+			m_aDialog.SetMessage(m_context.GetString(Resource.String.finger_print_dialog_unrecognized));
 
 			m_callbackHandler.OnFingerprintResult(ResultCode.Fail);
 		}
@@ -186,7 +186,7 @@ namespace Quatetec
 		{
 			Android.Util.Log.Error(TAG, "OnAuthenticationHelp");
 
-			m_aDialogBuilder.SetMessage(helpString);
+			m_aDialog.SetMessage(helpString);
 
 			m_callbackHandler.OnFingerprintResult(ResultCode.Fail);
 		}

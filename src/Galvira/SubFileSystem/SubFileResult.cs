@@ -2,9 +2,7 @@ namespace Galvira.SubFileSystem
 {
 	//------------------------------------------------------------------------------------------------------
 	/// <summary>
-	/// Result of creating or opening a SubFile. StartActivity.Login reads the values as offsets from
-	/// ErrorArgument, so their order is fixed: ErrorArgument, +1, +2, +3 the unsupported keychain,
-	/// +4 NoError (= OK).
+	/// Result of creating or opening a SubFile.
 	/// </summary>
 	public enum SubFileResult
 	{
