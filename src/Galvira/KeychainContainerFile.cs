@@ -220,15 +220,15 @@ namespace Galvira
                 return 0;
             // Ten digits match TimeHelper.GetString with seconds; the name is keychain, "_",
             // timestamp, ".", extension.
-            const int VALID_FILENAME_LENGTH = 10;       // The length of the timestamp part.
+            const int TIMESTAMP_LENGTH = 10;       // The length of the timestamp part.
             // For example, an 8-character name gives 8 + 1 + 10 + 1 + 7 = 27 characters.
-            var nFileNameLength = sKeychainName.Length + 1 + VALID_FILENAME_LENGTH               // With only the keychainname as prefix
+            var nFileNameLength = sKeychainName.Length + 1 + TIMESTAMP_LENGTH               // With only the keychainname as prefix
                                             + 1 + FILE_EXTENSION.Length;                // Filename probably will be: MyWallet_1566132394.entries
             if (nFileNameLength != sFileName.Length)
                 return null;
 
             // The file is in the correct format by name.
-            var sSubstring = sFileName.Substring(sKeychainName.Length + 1, VALID_FILENAME_LENGTH);      // Read the timestamp from file.
+            var sSubstring = sFileName.Substring(sKeychainName.Length + 1, TIMESTAMP_LENGTH);      // Read the timestamp from file.
             long nTimestamp = 0;
             if (!long.TryParse(sSubstring, out nTimestamp))
                 return null;
@@ -339,7 +339,7 @@ namespace Galvira
                 return true;
             m_vEntries = new Dictionary<string, KeychainContainerFileEntry>();
 
-            int testNumExracted = 0;
+            int nNumExtracted = 0;
             int nMaxEntries     = -1;
             try {
                 using (BinaryReader fsContainer = new BinaryReader(File.Open(FilePath, FileMode.Open)))
@@ -368,7 +368,6 @@ namespace Galvira
                         var jv        = aHeader[i].ValueAsObject;
                         var sFilename = jv["filename"].ValueAsString;
                         int size      = (int)jv["size"].ValueAsNumber;
-                        var sModified = jv["modified"].ValueAsString;
                         var modified  = jv["modified"].ValueAsDateTime;
                         // Entries are stored by plain file name next to the wallet file.
                         if (string.IsNullOrEmpty(sFilename) || sFilename != Path.GetFileName(sFilename) || sFilename == "." || sFilename == "..")
@@ -398,7 +397,7 @@ namespace Galvira
                                     var entryBytes = fsContainer.ReadBytes(size);
                                     File.WriteAllBytes(sFilePath, entryBytes);
                                     m_aModifiedTimes[sFilePath] = modified;     // update modified time, but do not wait
-                                    testNumExracted++;
+                                    nNumExtracted++;
                                     break;
                                 }
                                 catch (Exception ex)
@@ -420,14 +419,14 @@ namespace Galvira
                 return false;
             }
 
-            // We now know that testNumExtracted files are ready.
-            if (testNumExracted > 0)
+            // We now know that nNumExtracted files are ready.
+            if (nNumExtracted > 0)
                 m_aModifiedTimes.Save(false);
 
             // Delete outdated container files.
             DeleteOldFiles(FilePath);
 
-            App.Singleton.Logging.Log("Container: Extracted  extracted: " + testNumExracted.ToString() + " / " + nMaxEntries.ToString());
+            App.Singleton.Logging.Log("Container: Extracted  extracted: " + nNumExtracted.ToString() + " / " + nMaxEntries.ToString());
             return true;
 
         }
@@ -440,8 +439,6 @@ namespace Galvira
         public bool CreateFile()
         {
             App.Singleton.Logging.Log("Create Init-File for: " + m_aInfo.FilePath);
-
-            KeychainInfo aInfo = m_aInfo;
 
             App.Singleton.Logging.Log("Container: CreateFile");
 
@@ -462,7 +459,6 @@ namespace Galvira
                 var sFilename   = Path.GetFileName (file);
                 var size        = new FileInfo (file).Length;
                 var modified    = m_aModifiedTimes[file];
-                var sModified   = modified.ToString ("yyyy-MM-ddTHH:mm:ss.fffZ");
 
 
                 var jvEntry      = new JsonValue(JsonType.Object);

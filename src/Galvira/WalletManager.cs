@@ -208,11 +208,9 @@ namespace Galvira
       int nOwnAttachmentLength = sKeychainName.Length + 1 + nGuidLength + 1 + "bin".Length;
       if (sFileName.Length != nOwnAttachmentLength)
         return "";
-      string sStrippedFileName = sFileName;
       // The guid starts right after the keychain name and its underscore, so for "game_…" it is
       // read from index 5 for 36 characters.
-      string sGuid = sStrippedFileName.Substring(sKeychainName.Length + 1, nGuidLength);
-      return sGuid;
+      return sFileName.Substring(sKeychainName.Length + 1, nGuidLength);
     }
     //------------------------------------------------------------------------------------------------------
     public static bool IsKeychainAttachmentFile(string sFileName, string sKeychainName)
@@ -248,9 +246,7 @@ namespace Galvira
         return "";
       if (sFileName.Length != nOwnEntryLength)
         return "";
-      string sStrippedFileName = sFileName;
-      string sGuid = sStrippedFileName.Substring(sKeychainName.Length + 1, nGuidLength);
-      return sGuid;
+      return sFileName.Substring(sKeychainName.Length + 1, nGuidLength);
     }
     //------------------------------------------------------------------------------------------------------
     protected bool IsKeychainEntryFile(string sFileName, string sKeychainName)
@@ -714,8 +710,8 @@ namespace Galvira
             if (aInfo == null)
             {
               string sFilePath = Path.Combine(App.Singleton.MyDocumentsPath, sFileName);
-              string sExtension2 = Path.GetExtension(sFileName);
-              if (sExtension2 == ".spm")
+              string sExtension = Path.GetExtension(sFileName);
+              if (sExtension == ".spm")
                 aInfo = new Quatetec.KeychainInfo(this, sFilePath);
               else
                 aInfo = new WalletInfo(this, sFilePath);
@@ -733,7 +729,7 @@ namespace Galvira
         {
           WalletInfo aInfo = m_vWalletList[nWalletIndex];
           // A wallet with neither a local file nor a cloud file is dropped from the list.
-          bool nRemove = !aInfo.IsAvailable && aInfo.CloudFile == null;
+          bool bRemove = !aInfo.IsAvailable && aInfo.CloudFile == null;
           string sDeleteMarkerFileName = Path.GetFileNameWithoutExtension(aInfo.FileName) + ".deleted";
           bool bDeleteMarkerFileFound = m_vCloudFiles != null && m_vCloudFiles.ContainsKey(sDeleteMarkerFileName);
           // Remove all local keychains when there is a .delete file and a local file
@@ -762,7 +758,7 @@ namespace Galvira
           if (bWalletAndKeychainAvail)
             System.IO.File.Delete(aInfo.FilePath);
       
-          if (nRemove || bDeleteMarkerFileFound || bWalletAndKeychainAvail || bEsfAndKeychainAvail)
+          if (bRemove || bDeleteMarkerFileFound || bWalletAndKeychainAvail || bEsfAndKeychainAvail)
           {
             App.Singleton.Logging.Message(aInfo.FileName + " remove");
             m_vWalletList.RemoveAt(nWalletIndex);
@@ -1342,8 +1338,8 @@ namespace Galvira
           {
             // Queued deletes hold plain cloud file names; GetFileName keeps the lookup working if
             // a path were queued.
-            string sFileFilePathDeleted = Path.GetFileName(m_vFilesToDelete[0]);
-            m_vCloudFiles.Remove(sFileFilePathDeleted);
+            string sFileNameDeleted = Path.GetFileName(m_vFilesToDelete[0]);
+            m_vCloudFiles.Remove(sFileNameDeleted);
             m_vFilesToDelete.RemoveAt(0);
             // Push as much files as possible after one push operation (while there are not the same files on cloud)
             if (!CloudStartMergeKeychainEntries())

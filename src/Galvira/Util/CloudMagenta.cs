@@ -136,7 +136,7 @@ namespace Galvira.Util
       m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
       // A 409 Conflict means the folder already exists. It is ignored so that an existing folder
       // still leads on to the pending operation.
-      m_bIgnoreUploadStringStatusCode = 409;          // Conflict
+      m_nIgnoreUploadStringStatusCode = (int)HttpStatusCode.Conflict;
 
       // the resulting requeststring is the same for form-urlencoded and query
       _UploadString(new Uri(m_aUrls["res.folder"]), "POST",
@@ -291,8 +291,7 @@ namespace Galvira.Util
 
         else if (sAction == "DELETE_FILE")
         {
-          CloudDeleteFileAsyncCompletedEventArgs eArgs = null;
-          eArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
+          CloudDeleteFileAsyncCompletedEventArgs eArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
           // The state is reset before the event so that a listener can start the next operation.
           State = CloudState.Authorized;
           OnDeleteFileCompleted(eArgs);

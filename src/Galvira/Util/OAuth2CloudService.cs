@@ -53,7 +53,7 @@ namespace Galvira.Util
 		protected string m_sFileNameToDelete;
 		protected string m_sFilenameToFind;
 		protected string m_sCurrentAction;
-		protected int m_bIgnoreUploadStringStatusCode;		// HTTP status an upload string may end with, 0 for none
+		protected int m_nIgnoreUploadStringStatusCode;		// HTTP status an upload string may end with, 0 for none
 		// Stored credentials
 		protected AppSettings m_aSettings;
 		protected string m_sSettingName;
@@ -686,8 +686,8 @@ namespace Galvira.Util
 		{
 			if (!_Ended(oSender))
 				return;
-			int nIgnoreStatus = m_bIgnoreUploadStringStatusCode;
-			m_bIgnoreUploadStringStatusCode = 0;
+			int nIgnoreStatus = m_nIgnoreUploadStringStatusCode;
+			m_nIgnoreUploadStringStatusCode = 0;
 			string sAction = e.UserState as string;
 			if (sAction == TOKEN_REQUEST || sAction == TOKEN_REFRESH || sAction == TOKEN_CHECK)
 			{
