@@ -105,8 +105,6 @@ namespace Quatetec
 
         public static DateTime GetNetworkTime(DateTime dtDefault, string sServer)
         {
-            string ntpServer = sServer;
-
             // NTP message size - 16 bytes of the digest (RFC 2030)
             var ntpData = new byte[48];
 
@@ -115,7 +113,7 @@ namespace Quatetec
 
             try
             {
-                var addresses = Dns.GetHostEntry(ntpServer).AddressList;
+                var addresses = Dns.GetHostEntry(sServer).AddressList;
 
                 //The UDP port number assigned to NTP is 123
                 var ipEndPoint = new IPEndPoint(Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
@@ -178,10 +176,9 @@ namespace Quatetec
 
 
                 var startTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                var networkDateTime = startTime.AddMilliseconds((long)milliseconds);
+                var networkDateTime = startTime.AddMilliseconds(milliseconds);
 
-                var currentTime = networkDateTime.ToUniversalTime();
-                return currentTime;
+                return networkDateTime.ToUniversalTime();
             }
             catch (Exception ex)
             {

@@ -260,8 +260,7 @@ namespace Galvira.Util
 		{
 			// The "Z" suffix is valid only because the date is converted to UTC first, e.g. 14:30
 			// local at UTC+2 becomes "12:30:00.000Z".
-			var formattedTime = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff") + "Z";
-			return formattedTime;
+			return date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff") + "Z";
 		}
 
 
@@ -367,8 +366,7 @@ namespace Galvira.Util
 				}
 				if (sCurrentAction == "DELETE_FILE")
 				{
-					CloudDeleteFileAsyncCompletedEventArgs deleteFileCompletedArgs = null;
-					deleteFileCompletedArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
+					CloudDeleteFileAsyncCompletedEventArgs deleteFileCompletedArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
 					State = CloudState.Authorized;
 					OnDeleteFileCompleted(deleteFileCompletedArgs);
 					return;

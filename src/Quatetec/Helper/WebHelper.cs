@@ -51,9 +51,7 @@ namespace Quatetec.Helper
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
 
-            string sJSON = JsonConvert.SerializeObject(input, settings);
-
-            return sJSON;
+            return JsonConvert.SerializeObject(input, settings);
         }
 
         public static String JsonEscapeString(string sInput)
@@ -174,11 +172,11 @@ namespace Quatetec.Helper
             WebResponse webResponse;
             try
             {
-                webResponse = (HttpWebResponse)webRequest.GetResponse();
+                webResponse = webRequest.GetResponse();
             }
             catch (WebException e) when (e.Response != null)
             {
-                webResponse = (HttpWebResponse)e.Response;
+                webResponse = e.Response;
             }
 
             Stream dataStream = webResponse.GetResponseStream();
@@ -200,7 +198,7 @@ namespace Quatetec.Helper
         {
             string result = "";
 
-            int iLength = (int)(parameters.Count) - 1;
+            int iLength = parameters.Count - 1;
             foreach (string key in parameters.Keys)
             {
                 result += Galvira.Util.UrlQueryParam.PercentEncode(key) + "=" + Galvira.Util.UrlQueryParam.PercentEncode(parameters[key]);
@@ -235,7 +233,6 @@ namespace Quatetec.Helper
             headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.AcceptEncoding] = "identity";
             headers[HttpRequestHeader.CacheControl] = "max-age=0";
-            headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
             string response = null;
@@ -277,9 +274,7 @@ namespace Quatetec.Helper
             }
 
             int iHeaderEnd = response.IndexOf("\r\n\r\n");
-            String sResponse = response.Substring(iHeaderEnd + 4);
-
-            return sResponse;
+            return response.Substring(iHeaderEnd + 4);
         }
     }
 }
