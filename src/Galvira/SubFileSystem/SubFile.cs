@@ -18,7 +18,7 @@ namespace Galvira.SubFileSystem
 		private const int ROUNDS = 100000;
 		private const int SALTSIZE = 16;
 		private const int IVSIZE = 16;
-		private const int MACSIZE = 32;
+		private const int MACSIZE = HMACSHA256.HashSizeInBytes;
 
 		private string m_sFilename;
 		private string m_sPassword;

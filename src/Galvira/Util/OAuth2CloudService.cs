@@ -162,7 +162,7 @@ namespace Galvira.Util
 			return date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 		}
 
-		protected void SetRedirectUrl(string sRedirectUrl, string sUrl2, string sUrl3)
+		protected void SetRedirectUrl(string sRedirectUrl, string sGetUrl, string sResetUrl)
 		{
 			m_sRedirectUrl = sRedirectUrl;
 		}
@@ -215,12 +215,12 @@ namespace Galvira.Util
 		{
 			try
 			{
-				HttpListenerContext aRequest = aLoopback.EndGetContext(aResult);
-				string sCode = aRequest.Request.QueryString["code"];
+				HttpListenerContext aListenerContext = aLoopback.EndGetContext(aResult);
+				string sCode = aListenerContext.Request.QueryString["code"];
 				byte[] vPage = Encoding.UTF8.GetBytes("<html><body>" + m_sDisplayName + ": return to the app.</body></html>");
-				aRequest.Response.ContentType = "text/html";
-				aRequest.Response.OutputStream.Write(vPage, 0, vPage.Length);
-				aRequest.Response.Close();
+				aListenerContext.Response.ContentType = "text/html";
+				aListenerContext.Response.OutputStream.Write(vPage, 0, vPage.Length);
+				aListenerContext.Response.Close();
 				SendOrPostCallback fnRequest = x => { if (aLoopback == m_aLoopback) RequestToken(sCode); };
 				if (aContext != null)
 					aContext.Post(fnRequest, null);
@@ -694,7 +694,7 @@ namespace Galvira.Util
 				_OnTokenResponse(e);
 				return;
 			}
-			HttpWebResponse aResponse = (e.Error is WebException) ? (e.Error as WebException).Response as HttpWebResponse : null;
+			HttpWebResponse aResponse = (e.Error as WebException)?.Response as HttpWebResponse;
 			bool fIgnored = nIgnoreStatus != 0 && aResponse != null && (int)aResponse.StatusCode == nIgnoreStatus;
 			if (e.Cancelled || (e.Error != null && !fIgnored))
 				OnCancelledComplete(e);
